@@ -46,6 +46,7 @@ static class Host
     public static string NewGame()
     {
         string game = Directory.CreateTempSubdirectory("plugins-test").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(game, true);
         string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
         foreach (string dll in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "../../../../game/BepInEx/plugins"), "*.dll"))
             File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
