@@ -41,7 +41,7 @@ public static class StandInGame
         string arg = words.Length > 1 ? words[1].Trim() : "";
         try
         {
-            switch (words[0] + (words[0] == "rank" || words[0] == "v2" ? " " + arg : ""))
+            switch (words[0] == "rank" || words[0] == "v2" ? (words[0] + " " + arg).Trim() : words[0])
             {
                 case "scene": LoadScene(Named(arg)); break;
                 case "rank up": Present(hud).AscendRank(); break;
@@ -60,7 +60,7 @@ public static class StandInGame
                 case "nailgun": Spawn<Nailgun>("Nailgun"); break;
                 case "knuckleblaster": InHand<Punch>("Arm").type = FistType.Heavy; break;
                 case "pickup": Spawn<ItemPickUp>(Named(arg)).PickUp(); break;
-                case "v2 ": v2 = Spawn<V2>("V2"); break;
+                case "v2": v2 = Spawn<V2>("V2"); break;
                 case "v2 escape": Present(v2).Escape(); break;
                 case "subtitle":
                     SubtitleController subtitles = Object.FindObjectOfType(typeof(SubtitleController)) as SubtitleController;

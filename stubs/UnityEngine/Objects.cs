@@ -12,7 +12,6 @@ namespace UnityEngine
 
     public struct Vector3
     {
-        public float x, y, z;
     }
 
     public class Object
@@ -35,9 +34,9 @@ namespace UnityEngine
             go.Root.keepOnLoad = true;
         }
 
-        // Live components on active objects only.
+        // Live components only; every live object is active here.
         public static Object[] FindObjectsOfType(Type type) =>
-            GameObject.live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).Where(type.IsInstanceOfType).ToArray();
+            GameObject.live.SelectMany(g => g.components).Where(type.IsInstanceOfType).ToArray();
 
         public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
 
@@ -61,7 +60,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         internal bool keepOnLoad;
-        private bool activeSelf = true;
 
         public GameObject(string name)
         {
@@ -72,11 +70,10 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // Nothing here deactivates an object, so every live one is active.
+        public bool activeInHierarchy => !destroyed;
 
         internal GameObject Root => transform.parent == null ? this : transform.parent.gameObject.Root;
-
-        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -111,8 +108,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-            gameObject.SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy)
-                .SelectMany(g => g.components).OfType<T>().ToArray();
+            gameObject.SelfAndDescendants().SelectMany(g => g.components).OfType<T>().ToArray();
 
         internal override void DestroyNow()
         {
