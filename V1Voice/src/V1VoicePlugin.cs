@@ -270,7 +270,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         // Handlers are looked up by name as private static methods of this class. Harmony fills
         // parameters such as __instance and __args, so one handler fits every overload.
         HarmonyMethod pm = new HarmonyMethod(typeof(V1VoicePlugin).GetMethod(handlerName,
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+            BindingFlags.Static | BindingFlags.NonPublic));
 
         foreach (MethodInfo m in all)
         {
@@ -358,7 +358,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         // begins with "is" or "can".
         string[] skip = { "update", "check", "can", "should", "is", "get", "set" };
         HarmonyMethod pm = new HarmonyMethod(typeof(V1VoicePlugin).GetMethod("Post_v2method",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+            BindingFlags.Static | BindingFlags.NonPublic));
         int count = 0;
         foreach (MethodInfo m in AccessTools.GetDeclaredMethods(v2))
         {
@@ -372,7 +372,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         if (count == 0) Log.LogInfo("V2: no escape method found (no such trigger).");
     }
 
-    static void Post_v2method(System.Reflection.MethodBase __originalMethod)
+    static void Post_v2method(MethodBase __originalMethod)
     {
         string name = __originalMethod.Name;
         // v2Seen is never cleared, so each method name is logged once per session.
@@ -480,11 +480,11 @@ public class V1VoicePlugin : BaseUnityPlugin
         if (c == null) { Log.LogInfo("BossKill: killed object is not a Component, skipped."); return; }
         object et = null;
         // The field is tried first, then a property of the same name.
-        FieldInfo f = c.GetType().GetField("enemyType", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo f = c.GetType().GetField("enemyType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         if (f != null) et = f.GetValue(c);
         else
         {
-            PropertyInfo p = c.GetType().GetProperty("enemyType", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            PropertyInfo p = c.GetType().GetProperty("enemyType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (p != null) et = p.GetValue(c, null);
         }
         if (et == null) { Log.LogInfo("BossKill: no enemyType on " + c.GetType().Name + " ('" + c.gameObject.name + "'), skipped."); return; }
@@ -542,7 +542,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Type type = AccessTools.TypeByName("NewMovement");
         if (type == null) { Log.LogWarning("Class not found: NewMovement (death disabled)"); yield break; }
-        FieldInfo deadField = type.GetField("dead", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo deadField = type.GetField("dead", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         if (deadField == null) { Log.LogWarning("NewMovement.dead not found (death disabled)"); yield break; }
         bool wasDead = false;
         while (true)
@@ -574,7 +574,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         if (nm == null) return;
         string[] skip = { "update", "check", "can", "should", "is", "get", "set", "stop", "end" };
         HarmonyMethod pm = new HarmonyMethod(typeof(V1VoicePlugin).GetMethod("Post_slam",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+            BindingFlags.Static | BindingFlags.NonPublic));
         int count = 0;
         foreach (MethodInfo m in AccessTools.GetDeclaredMethods(nm))
         {
@@ -601,7 +601,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Type type = AccessTools.TypeByName("HookArm");
         if (type == null) { Log.LogInfo("HookArm class not found (whiplash line disabled)."); yield break; }
-        FieldInfo stField = type.GetField("state", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo stField = type.GetField("state", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         if (stField == null) { Log.LogWarning("HookArm.state not found (whiplash disabled)"); yield break; }
         Dictionary<int, string> whiplashState = new Dictionary<int, string>();
         while (true)
@@ -638,7 +638,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Type type = AccessTools.TypeByName("NewMovement");
         if (type == null) { Log.LogWarning("Class not found: NewMovement (lowhp disabled)"); yield break; }
-        FieldInfo hpField = type.GetField("hp", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo hpField = type.GetField("hp", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         if (hpField == null) { Log.LogWarning("NewMovement.hp not found (lowhp disabled)"); yield break; }
         bool wasLow = false;
         while (true)
@@ -698,11 +698,11 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Component c = __instance as Component;
         if (c == null) return;
-        FieldInfo etField = c.GetType().GetField("enemyType", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo etField = c.GetType().GetField("enemyType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // The folder key is the enemy type's text lowercased, not passed through Normalize. A
         // per-enemy folder must therefore match that text exactly apart from case.
         string et = etField != null && etField.GetValue(c) != null ? etField.GetValue(c).ToString().ToLower() : null;
-        FieldInfo deadField = c.GetType().GetField("dead", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo deadField = c.GetType().GetField("dead", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // An enemy already flagged dead is skipped, so repeated Death calls give at most one
         // taunt. Only a bool field named dead is read.
         if (deadField != null && deadField.FieldType == typeof(bool) && (bool)deadField.GetValue(c)) return;
@@ -789,7 +789,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Type type = AccessTools.TypeByName("NewMovement");
         if (type == null) { Log.LogWarning("Class not found: NewMovement (levelstart disabled)"); yield break; }
-        FieldInfo activatedField = type.GetField("activated", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo activatedField = type.GetField("activated", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // A field named activated that is not a bool is ignored. In that case, presence and active
         // state alone count.
         if (activatedField != null && activatedField.FieldType != typeof(bool)) activatedField = null;
@@ -827,19 +827,19 @@ public class V1VoicePlugin : BaseUnityPlugin
     // pickup/collision methods. Each touched item name is logged once.
     private void HookPickups(Harmony harmony)
     {
-        System.Reflection.Assembly asm = AppDomain.CurrentDomain.GetAssemblies()
+        Assembly asm = AppDomain.CurrentDomain.GetAssemblies()
             .FirstOrDefault(a => a.GetName().Name == "Assembly-CSharp");
         if (asm == null) { Log.LogWarning("Assembly-CSharp not found (pickup trigger disabled)"); return; }
         Type[] types;
         try { types = asm.GetTypes(); }
-        catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+        catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
 
         HashSet<string> names = new HashSet<string>
         {
             "pickup", "pickedup", "collect", "ontriggerenter", "oncollisionenter",
         };
         HarmonyMethod pm = new HarmonyMethod(typeof(V1VoicePlugin).GetMethod("Post_pickup",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+            BindingFlags.Static | BindingFlags.NonPublic));
         int count = 0;
         foreach (Type t in types)
         {
@@ -899,7 +899,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     {
         Type type = AccessTools.TypeByName("Punch");
         if (type == null) { Log.LogWarning("Class not found: Punch (knuckleblaster line disabled)"); yield break; }
-        FieldInfo typeField = type.GetField("type", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        FieldInfo typeField = type.GetField("type", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         HashSet<int> seen = new HashSet<int>();
         while (true)
         {
@@ -939,11 +939,11 @@ public class V1VoicePlugin : BaseUnityPlugin
 
     // ---------------- V2 escape ----------------
     // Polls V2's bool fields whose name mentions escape/flee and fires when one flips false -> true.
-    private System.Collections.IEnumerator V2Watch()
+    private IEnumerator V2Watch()
     {
         Type type = AccessTools.TypeByName("V2");
         if (type == null) { Log.LogWarning("Class not found: V2 (escape line disabled)"); yield break; }
-        System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         FieldInfo[] bools = type.GetFields(flags).Where(f => f.FieldType == typeof(bool)).ToArray();
         Log.LogInfo("V2: bool fields = " + string.Join(", ", bools.Select(f => f.Name).ToArray()));
         FieldInfo[] fields = bools.Where(f => { string n = f.Name.ToLower(); return n.Contains("escap") || n.Contains("flee"); }).ToArray();
@@ -975,7 +975,7 @@ public class V1VoicePlugin : BaseUnityPlugin
     }
 
     // ---------------- Nailgun ----------------
-    private System.Collections.IEnumerator NailgunWatch()
+    private IEnumerator NailgunWatch()
     {
         Type type = AccessTools.TypeByName("Nailgun");
         if (type == null) { Log.LogWarning("Class not found: Nailgun"); yield break; }
