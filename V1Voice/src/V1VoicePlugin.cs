@@ -329,10 +329,10 @@ public class V1VoicePlugin : BaseUnityPlugin
     }
 
     // V2 "escape" signal: a V2 field or method whose name mentions escape/flee.
-    private static void OnV2Escape(string fieldName)
+    private static void OnV2Escape(string signal)
     {
         string scene = SceneManager.GetActiveScene().name ?? "";
-        Log.LogInfo("V2 started fleeing (" + fieldName + ") in scene '" + scene + "'");
+        Log.LogInfo("V2 started fleeing (" + signal + ") in scene '" + scene + "'");
         string filter = v2EscapeScene.Value;
         // An empty filter matches every scene. Otherwise this is a case-insensitive substring test
         // on the active scene's name.
