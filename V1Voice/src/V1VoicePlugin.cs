@@ -387,7 +387,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         foreach (object a in __args)
         {
             // The first string argument is taken as the subtitle text.
-            if (a is string) { text = (string)a; break; }
+            if (a is string s) { text = s; break; }
         }
         if (text == null) return;
         Log.LogInfo("Subtitle: " + text);
