@@ -111,8 +111,7 @@ namespace StyleAnnouncer
                 { "S", 4 }, { "SS", 5 }, { "SSS", 6 }, { "ULTR", 7 }
             };
 
-            string[] files = Directory.GetFiles(pluginPath);
-            foreach (string file in files)
+            foreach (string file in Directory.GetFiles(pluginPath))
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
                 bool isDownrank = fileName.StartsWith("downrank-");

@@ -607,10 +607,8 @@ public class V1VoicePlugin : BaseUnityPlugin
         while (true)
         {
             yield return new WaitForSecondsRealtime(0.2f);
-            UnityEngine.Object[] all = FindObjectsOfType(type);
-            for (int i = 0; i < all.Length; i++)
+            foreach (UnityEngine.Object h in FindObjectsOfType(type))
             {
-                UnityEngine.Object h = all[i];
                 int id = h.GetInstanceID();
                 string st;
                 try { object v = stField.GetValue(h); st = v != null ? v.ToString().ToLower() : ""; } catch { continue; }
@@ -909,13 +907,11 @@ public class V1VoicePlugin : BaseUnityPlugin
             if (knuckleBaseline)
             {
                 // First pass after a scene load: Punch objects already present are treated as known.
-                UnityEngine.Object[] all = FindObjectsOfType(type);
-                foreach (UnityEngine.Object o in all) seen.Add(o.GetInstanceID());
+                foreach (UnityEngine.Object o in FindObjectsOfType(type)) seen.Add(o.GetInstanceID());
                 knuckleBaseline = false;
                 continue;
             }
-            UnityEngine.Object[] punches = FindObjectsOfType(type);
-            foreach (UnityEngine.Object o in punches)
+            foreach (UnityEngine.Object o in FindObjectsOfType(type))
             {
                 Component c = o as Component;
                 if (c == null) continue;
@@ -953,8 +949,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         while (true)
         {
             yield return new WaitForSecondsRealtime(0.3f);
-            UnityEngine.Object[] all = FindObjectsOfType(type);
-            foreach (UnityEngine.Object v in all)
+            foreach (UnityEngine.Object v in FindObjectsOfType(type))
             {
                 int id = v.GetInstanceID();
                 foreach (FieldInfo f in fields)
