@@ -570,13 +570,13 @@ public class V1VoicePlugin : BaseUnityPlugin
     // The log shows exactly which ones.
     void HookSlam(Harmony harmony)
     {
-        Type nm = AccessTools.TypeByName("NewMovement");
-        if (nm == null) return;
+        Type type = AccessTools.TypeByName("NewMovement");
+        if (type == null) return;
         string[] skip = { "update", "check", "can", "should", "is", "get", "set", "stop", "end" };
         HarmonyMethod pm = new HarmonyMethod(typeof(V1VoicePlugin).GetMethod("Post_slam",
             BindingFlags.Static | BindingFlags.NonPublic));
         int count = 0;
-        foreach (MethodInfo m in AccessTools.GetDeclaredMethods(nm))
+        foreach (MethodInfo m in AccessTools.GetDeclaredMethods(type))
         {
             string n = m.Name.ToLower();
             if (!n.Contains("slam") && !n.Contains("dive")) continue;
