@@ -95,13 +95,13 @@ namespace StyleAnnouncer
             foreach (var collection in UprankSounds.Values) collection.Clear();
             foreach (var collection in DownrankSounds.Values) collection.Clear();
 
-            string pluginPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sounds");
+            string soundsPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sounds");
 
             // On first run the folder is created and all collections stay empty, so every lookup
             // returns null and nothing plays.
-            if (!Directory.Exists(pluginPath))
+            if (!Directory.Exists(soundsPath))
             {
-                Directory.CreateDirectory(pluginPath);
+                Directory.CreateDirectory(soundsPath);
                 StyleAnnouncerPlugin.Instance.Logger.LogWarning("'sounds' folder created. Please add your audio files there.");
                 return;
             }
@@ -111,7 +111,7 @@ namespace StyleAnnouncer
                 { "S", 4 }, { "SS", 5 }, { "SSS", 6 }, { "ULTR", 7 }
             };
 
-            foreach (string file in Directory.GetFiles(pluginPath))
+            foreach (string file in Directory.GetFiles(soundsPath))
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
                 bool isDownrank = fileName.StartsWith("downrank-");
