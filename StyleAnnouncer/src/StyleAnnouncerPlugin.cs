@@ -139,11 +139,11 @@ namespace StyleAnnouncer
 
         public static string GetSoundPathForRank(int rankIndex, bool isAscending)
         {
-            var soundCollection = isAscending ? UprankSounds : DownrankSounds;
+            var rankSounds = isAscending ? UprankSounds : DownrankSounds;
             // Rank indices outside 0 to 7 give null, meaning no sound.
-            if (soundCollection.ContainsKey(rankIndex))
+            if (rankSounds.ContainsKey(rankIndex))
             {
-                return soundCollection[rankIndex].GetNextSound();
+                return rankSounds[rankIndex].GetNextSound();
             }
             return null;
         }
