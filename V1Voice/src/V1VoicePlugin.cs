@@ -617,11 +617,11 @@ public class V1VoicePlugin : BaseUnityPlugin
                 whiplashState[id] = st;
                 // This is a substring test on the lowered state text. Any state containing "throw"
                 // or "hook" counts.
-                bool now = st.Contains("throw") || st.Contains("hook");
+                bool throwing = st.Contains("throw") || st.Contains("hook");
                 // A HookArm seen for the first time counts as not throwing. One already in a throw
                 // or hook state at first sight therefore fires.
-                bool was = prev != null && (prev.Contains("throw") || prev.Contains("hook"));
-                if (now && !was)
+                bool wasThrowing = prev != null && (prev.Contains("throw") || prev.Contains("hook"));
+                if (throwing && !wasThrowing)
                 {
                     float roll = UnityEngine.Random.value;
                     Log.LogInfo("Trigger fired: whiplash (state " + st + ", roll " + roll.ToString("0.00") + ")");
