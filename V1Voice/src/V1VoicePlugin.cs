@@ -771,7 +771,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         src.volume = volume != null ? volume.Value : 1f;
         src.Play();
         Log.LogInfo("Playing taunt: " + Path.GetFileName(path) + " (" + clip.length.ToString("0.00") + "s)");
-        UnityEngine.Object.Destroy(go, clip.length + 0.2f);
+        Destroy(go, clip.length + 0.2f);
     }
 
     private static float CachedClipLength(string file)
@@ -1030,7 +1030,7 @@ public class V1VoicePlugin : BaseUnityPlugin
         if (!force && (loading || (currentTempSrc != null && currentTempSrc.isPlaying))) return false;
         // Only the tracked voice line is cut. Taunts spawned by LoadAndSpawn are never stored in
         // currentTempGo.
-        if (force && currentTempGo != null) UnityEngine.Object.Destroy(currentTempGo);
+        if (force && currentTempGo != null) Destroy(currentTempGo);
         // Bumping the token supersedes any LoadAndPlay still in flight. That coroutine still loads
         // and caches its clip, but it returns at the token check instead of playing over the newer
         // line.
@@ -1089,7 +1089,7 @@ public class V1VoicePlugin : BaseUnityPlugin
             currentTempSrc = src;
             // The object outlives the clip by 0.2 s. Once it is destroyed, currentTempSrc compares
             // equal to null under Unity's overloaded equality, which reopens the gate in Enqueue.
-            UnityEngine.Object.Destroy(go, clip.length + 0.2f);
+            Destroy(go, clip.length + 0.2f);
         }
         finally
         {
